@@ -1,0 +1,12 @@
+namespace MQTTBridge.Models;
+
+public enum LicenseTier
+{
+    /// <summary>
+    /// Values are in ascending order, so the order matters to any comparison between tiers.
+    /// </summary>
+    Trial,
+    Starter,
+    Professional,
+    Enterprise
+}
