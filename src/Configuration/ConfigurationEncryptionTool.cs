@@ -118,6 +118,7 @@ public static class ConfigurationEncryptionTool
 
                 // Encrypt configuration file
                 await ConfigurationEncryption.EncryptConfigurationFileAsync(
+                    file,
                     outputFile,
                     sensitiveKeys,
                     encryptionKey);

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Data.SqlClient;
 using MQTTnet;
-using MQTTnet.Extensions.ManagedClient;
 
 namespace MQTTBridge.Services;
 

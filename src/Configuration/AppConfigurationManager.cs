@@ -1,0 +1,77 @@
+using Microsoft.Extensions.Configuration;
+using MQTTBridge.Interfaces;
+using MQTTBridge.Models;
+
+namespace MQTTBridge.Configuration;
+
+/// <summary>
+/// Binds each configuration class from its section and decrypts the values that carry the
+/// encryption prefix with the key file named by Encryption:KeyFile.
+/// </summary>
+public class AppConfigurationManager : IAppConfigurationManager
+{
+    private static readonly Dictionary<Type, string> SectionNames = new()
+    {
+        [typeof(MqttConnectionOptions)] = "Mqtt",
+        [typeof(RabbitMqConnectionOptions)] = "RabbitMq",
+        [typeof(DatabaseConfiguration)] = "Database",
+        [typeof(ServiceConfiguration)] = "Service"
+    };
+
+    private readonly IConfiguration _configuration;
+    private readonly ILogger<AppConfigurationManager> _logger;
+
+    public AppConfigurationManager(IConfiguration configuration, ILogger<AppConfigurationManager> logger)
+    {
+        _configuration = configuration;
+        _logger = logger;
+    }
+
+    public event EventHandler<ConfigurationChangedEventArgs>? ConfigurationChanged;
+
+    private string KeyFile => _configuration["Encryption:KeyFile"] ?? "encryption.key";
+
+    public T GetConfiguration<T>() where T : class
+    {
+        var value = _configuration.GetSection(SectionNames[typeof(T)]).Get<T>() ?? (T)Activator.CreateInstance(typeof(T))!;
+        byte[]? key = null;
+        DecryptValues(value, ref key);
+        return value;
+    }
+
+    /// <summary>
+    /// Walks the string properties of a configuration object and of its nested configuration
+    /// objects; the key is loaded at the first encrypted value.
+    /// </summary>
+    private void DecryptValues(object target, ref byte[]? key)
+    {
+        foreach (var property in target.GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0))
+        {
+            var value = property.GetValue(target);
+            if (value is string text && text.StartsWith(ConfigurationEncryption.EncryptedValuePrefix, StringComparison.Ordinal))
+            {
+                key ??= ConfigurationEncryption.LoadEncryptionKeyAsync(KeyFile).GetAwaiter().GetResult();
+                property.SetValue(target, ConfigurationEncryption.DecryptValue(text, key));
+            }
+            else if (value != null && property.PropertyType.Namespace == typeof(AppConfigurationManager).Namespace && property.PropertyType.IsClass)
+            {
+                DecryptValues(value, ref key);
+            }
+        }
+    }
+
+    public Task ReloadConfigurationAsync(CancellationToken cancellationToken = default)
+    {
+        (_configuration as IConfigurationRoot)?.Reload();
+        _logger.LogInformation("Configuration reloaded");
+        foreach (var type in SectionNames.Keys)
+            ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationType = type.Name, ChangedAt = DateTime.UtcNow });
+        return Task.CompletedTask;
+    }
+
+    public string EncryptString(string plainText)
+    {
+        var key = ConfigurationEncryption.LoadEncryptionKeyAsync(KeyFile).GetAwaiter().GetResult();
+        return ConfigurationEncryption.EncryptValue(plainText, key);
+    }
+}
