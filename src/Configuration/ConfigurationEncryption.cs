@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -84,7 +85,7 @@ public static class ConfigurationEncryption
             documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var keys = new HashSet<string>(sensitiveKeys, StringComparer.OrdinalIgnoreCase);
         EncryptNode(root, keys, key);
-        await File.WriteAllTextAsync(outputFile, root?.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        await File.WriteAllTextAsync(outputFile, root?.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
 
     private static void EncryptNode(JsonNode? node, HashSet<string> keys, byte[] key)

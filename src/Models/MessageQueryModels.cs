@@ -51,8 +51,8 @@ public class TimeSeriesQueryParams
 {
     public string Topic { get; set; } = string.Empty;
     public string PropertyName { get; set; } = string.Empty;
-    public DateTime StartTime { get; set; } = DateTime.UtcNow.AddHours(-24);
-    public DateTime EndTime { get; set; } = DateTime.UtcNow;
+    public DateTime StartTime { get; set; }
+    public DateTime EndTime { get; set; }
     public int IntervalMinutes { get; set; } = 5;
 }
 

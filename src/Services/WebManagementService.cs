@@ -140,12 +140,18 @@ public class WebManagementService : IWebManagementService
         api.MapGet("/connection-health/events", (int? limit, string? source, ConnectionHealthService health) => health.GetEvents(limit, source));
         api.MapGet("/connection-health/summary", (ConnectionHealthService health) => health.GetSummary());
 
-        api.MapGet("/messages/recent", ([AsParameters] MessageQueryParams query, IMessageQueryService messages) => messages.GetRecentMessagesAsync(query));
+        api.MapGet("/messages/recent", (string? topic, DateTime? startTime, DateTime? endTime, int? limit, IMessageQueryService messages) =>
+            messages.GetRecentMessagesAsync(new MessageQueryParams { Topic = topic, StartTime = startTime, EndTime = endTime, Limit = limit ?? 100 }));
         api.MapGet("/messages/{id:guid}", async (Guid id, IMessageQueryService messages) =>
             await messages.GetMessageByIdAsync(id) is { } message ? Results.Ok(message) : Results.NotFound());
         api.MapGet("/messages/statistics", (int? hours, IMessageQueryService messages) => messages.GetMessageStatisticsAsync(hours ?? 24));
         api.MapGet("/messages/topics", (int? hours, IMessageQueryService messages) => messages.GetTopicHierarchyStatsAsync(hours ?? 24));
-        api.MapGet("/messages/timeseries", ([AsParameters] TimeSeriesQueryParams query, IMessageQueryService messages) => messages.GetTimeSeriesDataAsync(query));
+        api.MapGet("/messages/timeseries", (string topic, string propertyName, DateTime? startTime, DateTime? endTime, int? intervalMinutes, IMessageQueryService messages) =>
+            messages.GetTimeSeriesDataAsync(new TimeSeriesQueryParams
+            {
+                Topic = topic, PropertyName = propertyName, StartTime = startTime ?? DateTime.UtcNow.AddHours(-24),
+                EndTime = endTime ?? DateTime.UtcNow, IntervalMinutes = intervalMinutes ?? 5
+            }));
         api.MapGet("/messages/numeric-topics", (int? hours, IMessageQueryService messages) => messages.GetNumericTopicsAsync(hours ?? 24));
 
         api.MapPut("/filters", (List<MessageFilter> filters, IMessageProcessor processor) =>
