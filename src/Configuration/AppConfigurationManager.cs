@@ -33,7 +33,12 @@ public class AppConfigurationManager : IAppConfigurationManager
 
     public T GetConfiguration<T>() where T : class
     {
-        var value = _configuration.GetSection(SectionNames[typeof(T)]).Get<T>() ?? (T)Activator.CreateInstance(typeof(T))!;
+        var section = _configuration.GetSection(SectionNames[typeof(T)]);
+        var value = section.Get<T>() ?? (T)Activator.CreateInstance(typeof(T))!;
+        // The binder adds configured items to a list's default items (RoutingKeys starts with "#");
+        // a configured list replaces them.
+        foreach (var list in typeof(T).GetProperties().Where(p => p.PropertyType == typeof(List<string>) && section.GetSection(p.Name).Exists()))
+            list.SetValue(value, section.GetSection(list.Name).Get<List<string>>());
         byte[]? key = null;
         DecryptValues(value, ref key);
         return value;

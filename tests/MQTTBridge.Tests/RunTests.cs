@@ -1,0 +1,115 @@
+using System.Diagnostics;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using MQTTBridge.Configuration;
+using MQTTBridge.Services;
+using Xunit;
+
+namespace MQTTBridge.Tests;
+
+public class RunTests
+{
+    [Fact]
+    public async Task EncryptionToolEncryptsValuesAndSettingsFiles()
+    {
+        var dir = Wait.TempDirectory();
+        Assert.Contains("Generated new encryption key: encryption.key", await BridgeProcess.RunToolAsync(dir, null, "generate-key"));
+        var key = await File.ReadAllTextAsync(Path.Combine(dir, "encryption.key"));
+        Assert.Contains("Operation cancelled.", await BridgeProcess.RunToolAsync(dir, "n", "generate-key"));
+        Assert.Equal(key, await File.ReadAllTextAsync(Path.Combine(dir, "encryption.key")));
+
+        var encrypted = (await BridgeProcess.RunToolAsync(dir, null, "encrypt", "--value", "s3cret")).Split("Encrypted value: ")[1].Trim();
+        Assert.Contains("Decrypted value: s3cret", await BridgeProcess.RunToolAsync(dir, null, "decrypt", "--value", encrypted));
+        Assert.Contains("Error: Encryption key file not found", await BridgeProcess.RunToolAsync(dir, null, "decrypt", "--value", encrypted, "--key-file", "other.key"));
+        Assert.Contains("Error: Either --value or --file must be specified", await BridgeProcess.RunToolAsync(dir, null, "encrypt"));
+
+        await File.WriteAllTextAsync(Path.Combine(dir, "settings.json"),
+            """{"Database":{"ConnectionString":"Server=x"},"Mqtt":{"Password":"p","Username":"u"},"Service":{"WebManagement":{"CertificatePassword":"c"}}}""");
+        await BridgeProcess.RunToolAsync(dir, null, "encrypt", "--file", "settings.json", "--output", "out.json");
+        var output = await File.ReadAllTextAsync(Path.Combine(dir, "out.json"));
+        Assert.Equal(3, output.Split("ENC:").Length - 1);
+        Assert.Contains("\"Username\": \"u\"", output);
+        Assert.Contains("Server=x", await File.ReadAllTextAsync(Path.Combine(dir, "settings.json")));
+        await BridgeProcess.RunToolAsync(dir, null, "encrypt", "--file", "out.json");
+        Assert.Equal(output, await File.ReadAllTextAsync(Path.Combine(dir, "out.json")));
+    }
+
+    [Fact]
+    public async Task RetentionArchivesAndDeletesOldMessagesByTheDefaultAndTopicPolicies()
+    {
+        using var database = new StandInDatabase();
+        var options = Options.Create(new DatabaseConfiguration { ConnectionString = database.ConnectionString });
+        var retry = new RetryService(NullLogger<RetryService>.Instance);
+        var manager = new DatabaseManager(options, NullLogger<DatabaseManager>.Instance, new LoggingService(NullLogger<LoggingService>.Instance), retry);
+        await manager.InitializeSchemaAsync();
+        var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, manager, new LoggingService(NullLogger<LoggingService>.Instance), options);
+        foreach (var (topic, days) in new[] { ("old/a", 60), ("short/b", 2), ("short/c", 0), ("fresh/d", 0) })
+            await processor.ProcessMessageAsync(new Models.MqttMessage { Topic = topic, Payload = "{\"v\":1}"u8.ToArray(), Timestamp = DateTime.UtcNow.AddDays(-days) });
+        await processor.FlushBufferAsync();
+
+        var dir = Wait.TempDirectory();
+        await using var bridge = BridgeProcess.Start(dir, new Dictionary<string, string>
+        {
+            ["Database:ConnectionString"] = database.ConnectionString,
+            ["Mqtt:ClientId"] = $"bridge-{Guid.NewGuid():N}",
+            ["Service:AutoConnect"] = "true",
+            ["Service:Logging:LogToFile"] = "false",
+            ["Service:Retention:Enabled"] = "true",
+            ["Service:Retention:CleanupInterval"] = "00:00:01",
+            ["Service:Retention:DefaultRetentionDays"] = "30",
+            ["Service:Retention:TopicRetentionDays:short/%"] = "1",
+            ["Service:Retention:ArchiveBeforeDelete"] = "true",
+            ["Service:Retention:ArchiveTableName"] = "MqttArchive"
+        });
+        await bridge.WaitForOutputAsync("Retention policy executed successfully");
+        await Wait.UntilAsync(async () => await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages]") == 2);
+
+        Assert.Equal(1, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "short/c")));
+        Assert.Equal(1, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "fresh/d")));
+        Assert.Equal(2, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessageData]"));
+        Assert.Equal(2, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttArchive] WHERE [Topic] IN (@A, @B)", ("@A", "old/a"), ("@B", "short/b")));
+    }
+
+    [Fact]
+    public async Task MqttReconnectsAndResubscribesAfterTheBrokerRestartsAndStopsOnCtrlC()
+    {
+        var port = Wait.FreePort();
+        using var database = new StandInDatabase();
+        var broker = StartMosquitto(port);
+        var dir = Wait.TempDirectory();
+        await using var bridge = BridgeProcess.Start(dir, new Dictionary<string, string>
+        {
+            ["Database:ConnectionString"] = database.ConnectionString,
+            ["Database:FlushInterval"] = "00:00:01",
+            ["Mqtt:BrokerPort"] = port.ToString(),
+            ["Mqtt:ProtocolVersion"] = "V500",
+            ["Mqtt:ReconnectDelay"] = "00:00:01",
+            ["Mqtt:MaxReconnectDelay"] = "2",
+            ["Service:AutoConnect"] = "true",
+            ["Service:TopicSubscriptions:0:Topic"] = "plant/+/temp",
+            ["Service:Logging:LogToFile"] = "false"
+        });
+        await bridge.WaitForOutputAsync("MQTTBridge service started");
+        async Task<long> Stored() => await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "plant/1/temp"));
+
+        await Wait.PublishMqttAsync(port, "plant/1/temp", "20");
+        await Wait.PublishMqttAsync(port, "plant/1/humidity", "50");
+        await Wait.UntilAsync(async () => await Stored() == 1);
+
+        broker.Kill();
+        broker.WaitForExit();
+        await bridge.WaitForOutputAsync("MQTT reconnect failed");
+        broker = StartMosquitto(port);
+        await Wait.UntilAsync(() => Task.FromResult(bridge.Output.Split("Subscribed to plant/+/temp").Length == 3), 30, () => bridge.Output);
+        await Wait.PublishMqttAsync(port, "plant/1/temp", "21");
+        await Wait.UntilAsync(async () => await Stored() == 2);
+        Assert.Equal(0, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "plant/1/humidity")));
+
+        Assert.Equal(0, await bridge.StopAsync());
+        Assert.Contains("MQTTBridge service stopped", bridge.Output);
+        broker.Kill();
+    }
+
+    private static Process StartMosquitto(int port) =>
+        Process.Start(new ProcessStartInfo("mosquitto", $"-p {port}") { RedirectStandardError = true, RedirectStandardOutput = true })!;
+}
