@@ -68,6 +68,10 @@ public class RunTests
         Assert.Equal(1, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "fresh/d")));
         Assert.Equal(2, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessageData]"));
         Assert.Equal(2, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttArchive] WHERE [Topic] IN (@A, @B)", ("@A", "old/a"), ("@B", "short/b")));
+
+        Assert.True(await manager.TestConnectionAsync());
+        database.Server.Dispose();
+        Assert.False(await manager.TestConnectionAsync());
     }
 
     [Fact]
