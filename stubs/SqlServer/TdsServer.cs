@@ -615,7 +615,7 @@ public sealed class TdsServer : IDisposable
         {
             if (length == 4) return new DateTime(1900, 1, 1).AddDays(UInt16()).AddMinutes(UInt16());
             var days = (int)UInt32();
-            return new DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(UInt32() * 10 / 3.0);
+            return new DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(Math.Round(UInt32() * 10 / 3.0));
         }
 
         private byte[]? Plp()
