@@ -35,6 +35,7 @@ public class RunTests
     }
 
     [Fact]
+    [Trait("Needs", "mosquitto, SQL Server stand-in")]
     public async Task RetentionArchivesAndDeletesOldMessagesByTheDefaultAndTopicPolicies()
     {
         using var database = new StandInDatabase();
@@ -75,6 +76,7 @@ public class RunTests
     }
 
     [Fact]
+    [Trait("Needs", "mosquitto, SQL Server stand-in")]
     public async Task MqttReconnectsAndResubscribesAfterTheBrokerRestartsAndStopsOnCtrlC()
     {
         var port = Wait.FreePort();

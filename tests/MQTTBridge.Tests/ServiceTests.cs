@@ -58,6 +58,7 @@ public sealed class BridgeFixture : IAsyncLifetime
     }
 }
 
+[Trait("Needs", "mosquitto, rabbitmq-server, SQL Server stand-in")]
 public class ServiceTests : IClassFixture<BridgeFixture>
 {
     private readonly BridgeFixture _f;
