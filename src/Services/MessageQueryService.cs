@@ -182,10 +182,11 @@ public class MessageQueryService : IMessageQueryService
     };
 
     /// <summary>
-    /// MQTT matching: '+' is one level, '#' the rest of the topic.
+    /// Wildcards as the processor's filters read them: '+' is one level, '#' the rest of the
+    /// topic, case ignored.
     /// </summary>
     private static bool TopicMatches(string topic, string filter) =>
-        Regex.IsMatch(topic, "^" + Regex.Escape(filter).Replace("\\+", "[^/]+").Replace("\\#", ".*") + "$");
+        Regex.IsMatch(topic, "^" + Regex.Escape(filter).Replace("\\+", "[^/]+").Replace("\\#", ".*") + "$", RegexOptions.IgnoreCase);
 
     private static string? EscapeIdentifier(string? name) => name?.Replace("]", "]]");
 }
