@@ -412,7 +412,7 @@ namespace MQTTBridge.Services
         /// <summary>
         /// Escapes a name for use inside a bracketed SQL identifier.
         /// </summary>
-        private static string? EscapeIdentifier(string? name) => name?.Replace("]", "]]");
+        internal static string? EscapeIdentifier(string? name) => name?.Replace("]", "]]");
 
         /// <summary>
         /// Creates the messages table if it doesn't exist.

@@ -9,7 +9,7 @@ namespace MQTTBridge.Services;
 
 /// <summary>
 /// Reads the messages and parsed properties that DatabaseManager stores. Topic wildcards are
-/// narrowed with LIKE in SQL and matched exactly here; time-series intervals and the topic
+/// narrowed with LIKE in SQL and matched here as the processor's filters match them; time-series intervals and the topic
 /// hierarchy are built here too.
 /// </summary>
 public class MessageQueryService : IMessageQueryService
@@ -21,8 +21,8 @@ public class MessageQueryService : IMessageQueryService
     public MessageQueryService(IOptions<DatabaseConfiguration> config)
     {
         _config = config.Value;
-        _messagesTable = $"[dbo].[{EscapeIdentifier(_config.MessagesTableName)}]";
-        _dataTable = $"[dbo].[{EscapeIdentifier(_config.MessageDataTableName)}]";
+        _messagesTable = $"[dbo].[{DatabaseManager.EscapeIdentifier(_config.MessagesTableName)}]";
+        _dataTable = $"[dbo].[{DatabaseManager.EscapeIdentifier(_config.MessageDataTableName)}]";
     }
 
     public async Task<IEnumerable<MessageQueryResult>> GetRecentMessagesAsync(MessageQueryParams queryParams, CancellationToken cancellationToken = default)
@@ -55,7 +55,7 @@ public class MessageQueryService : IMessageQueryService
         var rows = await QueryAsync(
             $"SELECT {top}[MessageId], [Topic], [PayloadText], [QoSLevel], [ReceivedTimestamp], [IsRetained] FROM {_messagesTable} {where} ORDER BY [ReceivedTimestamp] DESC",
             parameters, ReadMessage, cancellationToken);
-        return wildcard ? rows.Where(m => TopicMatches(m.Topic, topic!)).Take(queryParams.Limit).ToList() : rows;
+        return wildcard ? rows.Where(m => MessageProcessor.MatchesTopicPattern(m.Topic, topic!)).Take(queryParams.Limit).ToList() : rows;
     }
 
     public async Task<MessageStatistics> GetMessageStatisticsAsync(int topHours = 24, CancellationToken cancellationToken = default)
@@ -180,13 +180,4 @@ public class MessageQueryService : IMessageQueryService
         ReceivedTimestamp = DateTime.SpecifyKind(r.GetDateTime(4), DateTimeKind.Utc),
         IsRetained = r.GetBoolean(5)
     };
-
-    /// <summary>
-    /// Wildcards as the processor's filters read them: '+' is one level, '#' the rest of the
-    /// topic, case ignored.
-    /// </summary>
-    private static bool TopicMatches(string topic, string filter) =>
-        Regex.IsMatch(topic, "^" + Regex.Escape(filter).Replace("\\+", "[^/]+").Replace("\\#", ".*") + "$", RegexOptions.IgnoreCase);
-
-    private static string? EscapeIdentifier(string? name) => name?.Replace("]", "]]");
 }
