@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Microsoft.Extensions.Configuration;
 using MQTTBridge.Interfaces;
 using MQTTBridge.Models;
@@ -5,8 +6,9 @@ using MQTTBridge.Models;
 namespace MQTTBridge.Configuration;
 
 /// <summary>
-/// Binds each configuration class from its section and decrypts the values that carry the
-/// encryption prefix with the key file named by Encryption:KeyFile.
+/// Binds each configuration class from its section, decrypts the values that carry the
+/// encryption prefix with the key file named by Encryption:KeyFile, and validates the result
+/// against its validation attributes.
 /// </summary>
 public class AppConfigurationManager : IAppConfigurationManager
 {
@@ -46,7 +48,8 @@ public class AppConfigurationManager : IAppConfigurationManager
 
     /// <summary>
     /// Walks the string properties of a configuration object and of its nested configuration
-    /// objects; the key is loaded at the first encrypted value.
+    /// objects; the key is loaded at the first encrypted value. Each object is then validated, and
+    /// an invalid value throws a ValidationException that names the setting.
     /// </summary>
     private void DecryptValues(object target, ref byte[]? key)
     {
@@ -63,6 +66,7 @@ public class AppConfigurationManager : IAppConfigurationManager
                 DecryptValues(value, ref key);
             }
         }
+        Validator.ValidateObject(target, new ValidationContext(target), validateAllProperties: true);
     }
 
     public Task ReloadConfigurationAsync(CancellationToken cancellationToken = default)

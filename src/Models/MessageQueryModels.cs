@@ -1,7 +1,7 @@
 namespace MQTTBridge.Models;
 
 /// <summary>
-/// Topic may hold the MQTT wildcards + and #; StartTime and EndTime are UTC.
+/// StartTime and EndTime are UTC.
 /// </summary>
 public class MessageQueryParams
 {

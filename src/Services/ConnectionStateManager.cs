@@ -254,7 +254,7 @@ public class ConnectionStateManager
 
             // The database manager is already configured with connection string
             // We just need to verify the connection is working
-            _databaseConnected = _databaseManager.IsConnected;
+            _databaseConnected = await _databaseManager.TestConnectionAsync(cancellationToken);
             
             if (_databaseConnected)
             {

@@ -349,13 +349,13 @@ namespace MQTTBridge.Services
         }
 
         /// <summary>
-        /// Creates and configures a SQL Server connection.
+        /// Builds the connection string for the configured authentication type.
         /// </summary>
-        private async Task<SqlConnection> CreateConnectionAsync(CancellationToken cancellationToken)
+        internal static string BuildConnectionString(DatabaseConfiguration config)
         {
-            var connectionString = _config.ConnectionString;
+            var connectionString = config.ConnectionString;
             
-            if (_config.AuthType == AuthenticationType.WindowsIntegrated)
+            if (config.AuthType == AuthenticationType.WindowsIntegrated)
             {
                 var builder = new SqlConnectionStringBuilder(connectionString)
                 {
@@ -368,7 +368,15 @@ namespace MQTTBridge.Services
                 connectionString = builder.ConnectionString;
             }
 
-            var connection = new SqlConnection(connectionString);
+            return connectionString;
+        }
+
+        /// <summary>
+        /// Creates and configures a SQL Server connection.
+        /// </summary>
+        private async Task<SqlConnection> CreateConnectionAsync(CancellationToken cancellationToken)
+        {
+            var connection = new SqlConnection(BuildConnectionString(_config));
             
             try
             {

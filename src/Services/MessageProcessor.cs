@@ -259,7 +259,7 @@ public class MessageProcessor : IMessageProcessor, IDisposable
     /// <param name="topic">Message topic</param>
     /// <param name="pattern">Filter pattern</param>
     /// <returns>True if topic matches pattern</returns>
-    internal static bool MatchesTopicPattern(string topic, string pattern)
+    private static bool MatchesTopicPattern(string topic, string pattern)
     {
         try
         {

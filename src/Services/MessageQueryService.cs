@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Options;
 using MQTTBridge.Configuration;
@@ -8,9 +7,8 @@ using MQTTBridge.Models;
 namespace MQTTBridge.Services;
 
 /// <summary>
-/// Reads the messages and parsed properties that DatabaseManager stores. Topic wildcards are
-/// narrowed with LIKE in SQL and matched here as the processor's filters match them; time-series intervals and the topic
-/// hierarchy are built here too.
+/// Reads the messages and parsed properties that DatabaseManager stores; time-series intervals and
+/// the topic hierarchy are built here.
 /// </summary>
 public class MessageQueryService : IMessageQueryService
 {
@@ -27,16 +25,12 @@ public class MessageQueryService : IMessageQueryService
 
     public async Task<IEnumerable<MessageQueryResult>> GetRecentMessagesAsync(MessageQueryParams queryParams, CancellationToken cancellationToken = default)
     {
-        var topic = queryParams.Topic;
-        var wildcard = topic != null && (topic.Contains('+') || topic.Contains('#'));
         var where = "WHERE 1 = 1";
         var parameters = new Dictionary<string, object>();
-        if (!string.IsNullOrEmpty(topic))
+        if (!string.IsNullOrEmpty(queryParams.Topic))
         {
-            where += wildcard ? " AND [Topic] LIKE @Topic ESCAPE '\\'" : " AND [Topic] = @Topic";
-            parameters["@Topic"] = wildcard
-                ? Regex.Replace(topic, @"[\\%_\[]", m => "\\" + m.Value).Replace('+', '%').Replace('#', '%')
-                : topic;
+            where += " AND [Topic] = @Topic";
+            parameters["@Topic"] = queryParams.Topic;
         }
         if (queryParams.StartTime.HasValue)
         {
@@ -48,14 +42,11 @@ public class MessageQueryService : IMessageQueryService
             where += " AND [ReceivedTimestamp] <= @EndTime";
             parameters["@EndTime"] = queryParams.EndTime.Value;
         }
-        // With wildcards the exact match is made here, so the limit is applied after it.
-        var top = wildcard ? string.Empty : "TOP (@Limit) ";
         parameters["@Limit"] = queryParams.Limit;
 
-        var rows = await QueryAsync(
-            $"SELECT {top}[MessageId], [Topic], [PayloadText], [QoSLevel], [ReceivedTimestamp], [IsRetained] FROM {_messagesTable} {where} ORDER BY [ReceivedTimestamp] DESC",
+        return await QueryAsync(
+            $"SELECT TOP (@Limit) [MessageId], [Topic], [PayloadText], [QoSLevel], [ReceivedTimestamp], [IsRetained] FROM {_messagesTable} {where} ORDER BY [ReceivedTimestamp] DESC",
             parameters, ReadMessage, cancellationToken);
-        return wildcard ? rows.Where(m => MessageProcessor.MatchesTopicPattern(m.Topic, topic!)).Take(queryParams.Limit).ToList() : rows;
     }
 
     public async Task<MessageStatistics> GetMessageStatisticsAsync(int topHours = 24, CancellationToken cancellationToken = default)
@@ -161,7 +152,7 @@ public class MessageQueryService : IMessageQueryService
 
     private async Task<List<T>> QueryAsync<T>(string sql, Dictionary<string, object> parameters, Func<SqlDataReader, T> read, CancellationToken cancellationToken)
     {
-        await using var connection = new SqlConnection(_config.ConnectionString);
+        await using var connection = new SqlConnection(DatabaseManager.BuildConnectionString(_config));
         await connection.OpenAsync(cancellationToken);
         await using var command = new SqlCommand(sql, connection) { CommandTimeout = _config.CommandTimeout };
         foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);

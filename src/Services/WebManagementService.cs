@@ -67,8 +67,7 @@ public class WebManagementService : IWebManagementService
         {
             typeof(IMqttClientService), typeof(RabbitMqClientService), typeof(IDatabaseManager), typeof(IMessageProcessor),
             typeof(PerformanceMonitoringService), typeof(ConnectionStateManager), typeof(AlertService),
-            typeof(ConnectionHealthService), typeof(IMessageQueryService), typeof(IAppConfigurationManager),
-            typeof(IOptions<MqttConnectionOptions>), typeof(IOptions<RabbitMqConnectionOptions>), typeof(IOptions<ServiceConfiguration>)
+            typeof(ConnectionHealthService), typeof(IMessageQueryService), typeof(IAppConfigurationManager)
         })
             services.AddSingleton(type, _services.GetRequiredService(type));
         services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
@@ -97,12 +96,12 @@ public class WebManagementService : IWebManagementService
     {
         api.MapGet("/status", (ConnectionStateManager connections) => connections.GetStatus());
 
-        api.MapPost("/mqtt/connect", async (ConnectionStateManager connections, IOptions<MqttConnectionOptions> mqtt, IOptions<ServiceConfiguration> service) =>
-            new { Connected = await connections.ConnectMqttAsync(mqtt.Value, service.Value.TopicSubscriptions) });
+        api.MapPost("/mqtt/connect", async (ConnectionStateManager connections, IAppConfigurationManager configuration) =>
+            new { Connected = await connections.ConnectMqttAsync(configuration.GetConfiguration<MqttConnectionOptions>(), configuration.GetConfiguration<ServiceConfiguration>().TopicSubscriptions) });
         api.MapPost("/mqtt/disconnect", async (ConnectionStateManager connections) =>
             new { Disconnected = await connections.DisconnectMqttAsync() });
-        api.MapPost("/rabbitmq/connect", async (ConnectionStateManager connections, IOptions<RabbitMqConnectionOptions> rabbitMq) =>
-            new { Connected = await connections.ConnectRabbitMqAsync(rabbitMq.Value) });
+        api.MapPost("/rabbitmq/connect", async (ConnectionStateManager connections, IAppConfigurationManager configuration) =>
+            new { Connected = await connections.ConnectRabbitMqAsync(configuration.GetConfiguration<RabbitMqConnectionOptions>()) });
         api.MapPost("/rabbitmq/disconnect", async (ConnectionStateManager connections) =>
             new { Disconnected = await connections.DisconnectRabbitMqAsync() });
         api.MapPost("/database/connect", async (ConnectionStateManager connections, ConnectionHealthService health) =>

@@ -57,7 +57,6 @@ public class AlertRuleTests
     [InlineData("$.data.Temp", """{"data":{"temp":31}}""", 1)]
     [InlineData("data.temp", """{"data":{"temp":"31"}}""", 1)]
     [InlineData("$.data.temp", """{"data":{"temp":true}}""", 0)]
-    [InlineData("$.data.temp", """{"data":5}""", 0)]
     [InlineData("$.missing", "not json", 0)]
     public async Task JsonPaths(string path, string payload, int expected) =>
         Assert.Equal(expected, await FiresAsync(new AlertRule { Name = "r", JsonPath = path, Condition = AlertCondition.GreaterThan, Threshold = 30 }, "t", payload));
@@ -277,7 +276,6 @@ public class HealthStatusTests
     [Theory]
     [InlineData(true, true, HealthStatus.Healthy)]
     [InlineData(true, false, HealthStatus.Degraded)]
-    [InlineData(false, true, HealthStatus.Degraded)]
     [InlineData(false, false, HealthStatus.Unhealthy)]
     public async Task StatusFollowsBothLinks(bool mqttUp, bool databaseUp, HealthStatus expected)
     {

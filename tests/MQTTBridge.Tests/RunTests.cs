@@ -35,6 +35,17 @@ public class RunTests
     }
 
     [Fact]
+    public async Task SettingOutOfItsRangeStopsTheStartAndIsNamed()
+    {
+        await using var bridge = BridgeProcess.Start(Wait.TempDirectory(), new Dictionary<string, string>
+        {
+            ["Service:Retention:CleanupInterval"] = "00:00:01"
+        });
+        Assert.NotEqual(0, await bridge.ExitCodeAsync());
+        Assert.Contains("The field CleanupInterval must be between", bridge.Output);
+    }
+
+    [Fact]
     [Trait("Needs", "mosquitto, SQL Server stand-in")]
     public async Task RetentionArchivesAndDeletesOldMessagesByTheDefaultAndTopicPolicies()
     {
@@ -56,23 +67,19 @@ public class RunTests
             ["Service:AutoConnect"] = "true",
             ["Service:Logging:LogToFile"] = "false",
             ["Service:Retention:Enabled"] = "true",
-            ["Service:Retention:CleanupInterval"] = "00:00:01",
+            ["Service:Retention:CleanupInterval"] = "00:01:00",
             ["Service:Retention:DefaultRetentionDays"] = "30",
             ["Service:Retention:TopicRetentionDays:short/%"] = "1",
             ["Service:Retention:ArchiveBeforeDelete"] = "true",
             ["Service:Retention:ArchiveTableName"] = "MqttArchive"
         });
-        await bridge.WaitForOutputAsync("Retention policy executed successfully");
+        await bridge.WaitForOutputAsync("Retention policy executed successfully", 120);
         await Wait.UntilAsync(async () => await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages]") == 2);
 
         Assert.Equal(1, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "short/c")));
         Assert.Equal(1, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "fresh/d")));
         Assert.Equal(2, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessageData]"));
         Assert.Equal(2, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttArchive] WHERE [Topic] IN (@A, @B)", ("@A", "old/a"), ("@B", "short/b")));
-
-        Assert.True(await manager.TestConnectionAsync());
-        database.Server.Dispose();
-        Assert.False(await manager.TestConnectionAsync());
     }
 
     [Fact]
@@ -86,33 +93,42 @@ public class RunTests
         await using var bridge = BridgeProcess.Start(dir, new Dictionary<string, string>
         {
             ["Database:ConnectionString"] = database.ConnectionString,
-            ["Database:FlushInterval"] = "00:00:01",
+            ["Database:FlushInterval"] = "00:05:00",
+            ["Database:BatchSize"] = "2",
             ["Mqtt:BrokerPort"] = port.ToString(),
             ["Mqtt:ProtocolVersion"] = "V500",
             ["Mqtt:ReconnectDelay"] = "00:00:01",
             ["Mqtt:MaxReconnectDelay"] = "2",
             ["Service:AutoConnect"] = "true",
             ["Service:TopicSubscriptions:0:Topic"] = "plant/+/temp",
-            ["Service:Logging:LogToFile"] = "false"
+            ["Service:Logging:LogToFile"] = "false",
+            ["Service:Logging:EnableDebugLogging"] = "true"
         });
         await bridge.WaitForOutputAsync("MQTTBridge service started");
         async Task<long> Stored() => await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "plant/1/temp"));
 
         await Wait.PublishMqttAsync(port, "plant/1/temp", "20");
         await Wait.PublishMqttAsync(port, "plant/1/humidity", "50");
-        await Wait.UntilAsync(async () => await Stored() == 1);
+        await Wait.PublishMqttAsync(port, "plant/1/temp", "21");
+        await Wait.UntilAsync(async () => await Stored() == 2);
 
         broker.Kill();
         broker.WaitForExit();
         await bridge.WaitForOutputAsync("MQTT reconnect failed");
         broker = StartMosquitto(port);
         await Wait.UntilAsync(() => Task.FromResult(bridge.Output.Split("Subscribed to plant/+/temp").Length == 3), 30, () => bridge.Output);
-        await Wait.PublishMqttAsync(port, "plant/1/temp", "21");
-        await Wait.UntilAsync(async () => await Stored() == 2);
+        await Wait.PublishMqttAsync(port, "plant/1/temp", "22");
+        await Wait.PublishMqttAsync(port, "plant/1/temp", "23");
+        await Wait.UntilAsync(async () => await Stored() == 4);
         Assert.Equal(0, await database.ScalarAsync("SELECT COUNT(*) FROM [dbo].[MqttMessages] WHERE [Topic] = @T", ("@T", "plant/1/humidity")));
 
+        // The last message stays in the buffer (BatchSize 2, FlushInterval 5 minutes) until Ctrl+C flushes it.
+        await Wait.PublishMqttAsync(port, "plant/1/temp", "24");
+        await Wait.UntilAsync(() => Task.FromResult(bridge.Output.Split("added to buffer. Buffer count: 1").Length == 4), 30, () => bridge.Output);
+        Assert.Equal(4, await Stored());
         Assert.Equal(0, await bridge.StopAsync());
         Assert.Contains("MQTTBridge service stopped", bridge.Output);
+        Assert.Equal(5, await Stored());
         broker.Kill();
     }
 

@@ -22,6 +22,7 @@ public sealed class BridgeFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "alert-rules.json"));
         var key = ConfigurationEncryption.GenerateEncryptionKey();
         await ConfigurationEncryption.SaveEncryptionKeyAsync(key, Path.Combine(Directory, "bridge.key"));
         var port = Wait.FreePort();
@@ -43,7 +44,7 @@ public sealed class BridgeFixture : IAsyncLifetime
             ["Service:WebManagement:Enabled"] = "true",
             ["Service:WebManagement:Port"] = port.ToString(),
             ["Service:Logging:LogFilePath"] = "logs",
-            ["Service:Logging:StatisticsInterval"] = "00:00:01"
+            ["Service:Logging:StatisticsInterval"] = "00:00:30"
         });
         await Bridge.WaitForOutputAsync("MQTTBridge service started");
     }
@@ -82,7 +83,7 @@ public class ServiceTests : IClassFixture<BridgeFixture>
         {
             using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             return reader.ReadToEnd().Contains("Statistics: MQTT received");
-        })));
+        })), 60);
     }
 
     [Fact]
@@ -92,12 +93,11 @@ public class ServiceTests : IClassFixture<BridgeFixture>
         await Wait.PublishMqttAsync(1883, "test/q/b", "not json");
         await Wait.UntilAsync(async () => await _f.StoredAsync("test/q/a") == 3 && await _f.StoredAsync("test/q/b") == 1);
 
-        var recent = await GetAsync("/api/messages/recent?topic=test/q/%2B&limit=10");
-        Assert.Equal(4, recent.GetArrayLength());
-        Assert.Equal("test/q/b", recent[0].GetProperty("topic").GetString());
+        var recent = await GetAsync("/api/messages/recent?topic=test/q/a&limit=10");
+        Assert.Equal(3, recent.GetArrayLength());
         Assert.Equal(2, (await GetAsync("/api/messages/recent?topic=test/q/a&limit=2")).GetArrayLength());
 
-        var id = recent[1].GetProperty("messageId").GetString();
+        var id = recent[0].GetProperty("messageId").GetString();
         var message = await GetAsync($"/api/messages/{id}");
         Assert.Equal("6", message.GetProperty("properties").GetProperty("v").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await _f.Http.GetAsync($"/api/messages/{Guid.NewGuid()}")).StatusCode);
@@ -145,7 +145,7 @@ public class ServiceTests : IClassFixture<BridgeFixture>
     }
 
     [Fact]
-    public async Task RabbitMqMessageIsStoredAndTheConnectionsShowInTheHealthEvents()
+    public async Task RabbitMqMessageIsStoredPublishReachesBothBrokersAndTheConnectionsShowInTheHealthEvents()
     {
         var factory = new ConnectionFactory { HostName = "localhost" };
         await using var connection = await factory.CreateConnectionAsync();
@@ -154,6 +154,9 @@ public class ServiceTests : IClassFixture<BridgeFixture>
         await channel.BasicPublishAsync(_f.Exchange, "unbound.key", Encoding.UTF8.GetBytes("{}"));
         await Wait.UntilAsync(async () => await _f.StoredAsync("rabbit.sensor") == 1);
         Assert.Equal(0, await _f.StoredAsync("unbound.key"));
+        (await _f.Http.PostAsJsonAsync("/api/publish", new { topic = "rabbit.published", payload = "1", broker = "RabbitMQ" })).EnsureSuccessStatusCode();
+        (await _f.Http.PostAsJsonAsync("/api/publish", new { topic = "test/published", payload = "2" })).EnsureSuccessStatusCode();
+        await Wait.UntilAsync(async () => await _f.StoredAsync("rabbit.published") == 1 && await _f.StoredAsync("test/published") == 1);
 
         var events = await GetAsync("/api/connection-health/events?source=RabbitMQ");
         Assert.Contains(events.EnumerateArray(), e => e.GetProperty("eventType").GetString() == "Connected" && e.GetProperty("details").GetString() != "Initial state");
@@ -176,6 +179,9 @@ public class ServiceTests : IClassFixture<BridgeFixture>
         Assert.Equal(HttpStatusCode.OK, (await _f.Http.GetAsync("/swagger/index.html")).StatusCode);
         Assert.Contains("/api/messages/recent", await _f.Http.GetStringAsync("/swagger/v1/swagger.json"));
         Assert.True((await GetAsync("/api/status")).GetProperty("fullyConnected").GetBoolean());
+        await _f.Http.PostAsync("/api/database/disconnect", null);
+        var connect = await _f.Http.PostAsync("/api/database/connect", null);
+        Assert.True((await connect.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("connected").GetBoolean());
         var encrypted = await _f.Http.PostAsJsonAsync("/api/configuration/encrypt", new { value = "secret" });
         Assert.StartsWith("ENC:", (await encrypted.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("encryptedValue").GetString());
     }
@@ -185,15 +191,15 @@ public class ServiceTests : IClassFixture<BridgeFixture>
     {
         var response = await _f.Http.PutAsJsonAsync("/api/filters", new object[]
         {
-            new { topicPattern = "test/filter/drop", action = "Exclude" },
+            new { topicPattern = "test/filter/drop/#", action = "Exclude" },
             new { topicPattern = "test/filter/+", action = "Include", condition = "contains:keep" }
         });
         response.EnsureSuccessStatusCode();
-        await Wait.PublishMqttAsync(1883, "test/filter/drop", "x");
+        await Wait.PublishMqttAsync(1883, "test/filter/drop/1", "keep");
         await Wait.PublishMqttAsync(1883, "test/filter/other", "skip");
         await Wait.PublishMqttAsync(1883, "test/filter/other", "keep me");
         await Wait.UntilAsync(async () => await _f.StoredAsync("test/filter/other") == 1);
         await _f.Http.PutAsJsonAsync("/api/filters", Array.Empty<object>());
-        Assert.Equal(0, await _f.StoredAsync("test/filter/drop"));
+        Assert.Equal(0, await _f.StoredAsync("test/filter/drop/1"));
     }
 }

@@ -102,6 +102,14 @@ public sealed class BridgeProcess : IAsyncDisposable
     public async Task<int> StopAsync()
     {
         Process.Start("kill", $"-INT {_process.Id}")!.WaitForExit();
+        return await ExitCodeAsync();
+    }
+
+    /// <summary>
+    /// Waits for the program to end and gives back its exit code.
+    /// </summary>
+    public async Task<int> ExitCodeAsync()
+    {
         await _process.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
         return _process.ExitCode;
     }
