@@ -13,12 +13,14 @@ namespace MQTTBridge.Services;
 public class MessageQueryService : IMessageQueryService
 {
     private readonly DatabaseConfiguration _config;
+    private readonly string _connectionString;
     private readonly string _messagesTable;
     private readonly string _dataTable;
 
     public MessageQueryService(IOptions<DatabaseConfiguration> config)
     {
         _config = config.Value;
+        _connectionString = DatabaseManager.BuildConnectionString(_config);
         _messagesTable = $"[dbo].[{DatabaseManager.EscapeIdentifier(_config.MessagesTableName)}]";
         _dataTable = $"[dbo].[{DatabaseManager.EscapeIdentifier(_config.MessageDataTableName)}]";
     }
@@ -152,7 +154,7 @@ public class MessageQueryService : IMessageQueryService
 
     private async Task<List<T>> QueryAsync<T>(string sql, Dictionary<string, object> parameters, Func<SqlDataReader, T> read, CancellationToken cancellationToken)
     {
-        await using var connection = new SqlConnection(DatabaseManager.BuildConnectionString(_config));
+        await using var connection = new SqlConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);
         await using var command = new SqlCommand(sql, connection) { CommandTimeout = _config.CommandTimeout };
         foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
