@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -22,6 +23,7 @@ namespace MQTTBridge.Services
         private const int MaxAlertHistory = 200;
         private bool _subscribed;
         private readonly string _alertsFilePath;
+        private readonly object _saveLock = new();
 
         public AlertService(
             IMqttClientService mqttClient,
@@ -85,8 +87,9 @@ namespace MQTTBridge.Services
         {
             if (string.IsNullOrEmpty(jsonPath))
             {
-                // With no path, the whole trimmed payload must parse as a plain number.
-                if (double.TryParse(payloadText.Trim(), out var d)) return d;
+                // With no path, the whole trimmed payload must parse as a plain number, with '.'
+                // as the decimal point whatever the service's culture.
+                if (double.TryParse(payloadText.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d)) return d;
                 return null;
             }
             try
@@ -122,7 +125,7 @@ namespace MQTTBridge.Services
                 return element.ValueKind switch
                 {
                     JsonValueKind.Number => element.GetDouble(),
-                    JsonValueKind.String => double.TryParse(element.GetString(), out var d) ? d : null,
+                    JsonValueKind.String => double.TryParse(element.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d) ? d : null,
                     _ => null
                 };
             }
@@ -183,8 +186,8 @@ namespace MQTTBridge.Services
                                 Threshold = rule.Threshold, Condition = rule.Condition.ToString(),
                                 Timestamp = DateTime.UtcNow
                             });
-                            var content = new StringContent(payload, Encoding.UTF8, "application/json");
-                            var response = await httpClient.PostAsync(rule.WebhookUrl, content);
+                            using var content = new StringContent(payload, Encoding.UTF8, "application/json");
+                            using var response = await httpClient.PostAsync(rule.WebhookUrl, content);
                             // A non-success status marks the event failed and stores only the
                             // numeric code.
                             alertEvent.Success = response.IsSuccessStatusCode;
@@ -231,9 +234,9 @@ namespace MQTTBridge.Services
                 string prefix;
                 var filterValue = filter;
                 // The prefix keeps no trailing slash: "home/#" gives "home", which matches "home"
-                // itself and any topic that starts with those characters.
+                // itself and any topic below it, such as "home/a", but not "homeX/a".
                 prefix = filterValue.Substring(0, filterValue.Length - 2);
-                return topic.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+                return topic.Equals(prefix, StringComparison.OrdinalIgnoreCase) || topic.StartsWith(prefix + "/", StringComparison.OrdinalIgnoreCase);
             }
             if (filter.Contains('+'))
             {
@@ -297,12 +300,17 @@ namespace MQTTBridge.Services
         {
             try
             {
-                var json = JsonSerializer.Serialize(_rules.Values.ToList(), new JsonSerializerOptions
+                // Alerts run as tasks of their own, so saves are serialized and the last one
+                // written holds the newest state.
+                lock (_saveLock)
                 {
-                    WriteIndented = true,
-                    Converters = { new JsonStringEnumConverter() }
-                });
-                File.WriteAllText(_alertsFilePath, json);
+                    var json = JsonSerializer.Serialize(_rules.Values.ToList(), new JsonSerializerOptions
+                    {
+                        WriteIndented = true,
+                        Converters = { new JsonStringEnumConverter() }
+                    });
+                    File.WriteAllText(_alertsFilePath, json);
+                }
             }
             catch (Exception ex)
             {

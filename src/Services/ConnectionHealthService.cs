@@ -273,11 +273,11 @@ public class ConnectionHealthService : IDisposable
         // Account for the last segment to now
         if (sorted.Last().IsConnected)
         {
-            // The open connected segment is extended to now. When the last event is a disconnect,
-            // the window ends at that event instead, so time spent down since then is not counted.
+            // The open connected segment is extended to now.
             connectedTime += (DateTime.UtcNow - sorted.Last().Timestamp).TotalSeconds;
-            totalTime = (DateTime.UtcNow - sorted.First().Timestamp).TotalSeconds;
         }
+        // The window always runs to now, so time spent down since a last disconnect counts too.
+        totalTime = (DateTime.UtcNow - sorted.First().Timestamp).TotalSeconds;
 
         return Math.Round((connectedTime / totalTime) * 100, 1);
     }

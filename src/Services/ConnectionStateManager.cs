@@ -125,6 +125,7 @@ public class ConnectionStateManager
         CancellationToken cancellationToken = default)
     {
         await _connectionLock.WaitAsync(cancellationToken);
+        var clientConnected = false;
         try
         {
             // Requires both the flag and the live client, so after a silent drop a call reconnects
@@ -141,7 +142,7 @@ public class ConnectionStateManager
                 new { mqttOptions.BrokerHost, mqttOptions.BrokerPort, mqttOptions.UseTls });
 
             // Subscribing happens only after the connect has succeeded. If the subscription fails,
-            // _mqttConnected stays false even though the client may already be connected.
+            // the catch below disconnects the client again, so it agrees with _mqttConnected.
             await _retryService.ExecuteWithRetryAsync(
                 () => _mqttClient.ConnectAsync(mqttOptions, cancellationToken),
                 "MqttBrokerConnection",
@@ -150,6 +151,7 @@ public class ConnectionStateManager
                 maxDelay: TimeSpan.FromMinutes(2),
                 retryPredicate: RetryService.CreateMqttRetryPredicate(),
                 cancellationToken: cancellationToken);
+            clientConnected = true;
 
             // Subscribe to topics
             if (topics.Any())
@@ -179,6 +181,11 @@ public class ConnectionStateManager
         {
             _logger.LogError(ex, "Failed to connect to MQTT broker");
             _loggingService.LogError(ex, "MqttConnection");
+            if (clientConnected)
+            {
+                await _mqttClient.DisconnectAsync(CancellationToken.None);
+                _mqttConnected = false;
+            }
             return false;
         }
         finally
@@ -195,8 +202,8 @@ public class ConnectionStateManager
         await _connectionLock.WaitAsync(cancellationToken);
         try
         {
-            // Only the local flag is checked, so a client that GetStatus never synced and that
-            // this manager never connected is left connected.
+            // Only the local flag is checked; a failed connect has already disconnected the
+            // client.
             if (!_mqttConnected)
             {
                 _logger.LogInformation("MQTT not connected");

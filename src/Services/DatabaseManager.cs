@@ -600,16 +600,19 @@ namespace MQTTBridge.Services
                 MaxDegreeOfParallelism = _config.MaxDegreeOfParallelism
             };
 
-            // NewRow is called concurrently, but rows are added to the table only afterwards, on a
-            // single thread, because adding rows to a DataTable is not safe from several threads
-            // at once.
+            // A DataTable is not safe from several threads at once, so each row is built under a
+            // lock on the table, and rows are added to the table only afterwards, on one thread.
             var rows = new ConcurrentBag<DataRow>();
             
             await Task.Run(() =>
             {
                 Parallel.ForEach(partitioner, parallelOptions, message =>
                 {
-                    var row = CreateDataRow(dataTable, message);
+                    DataRow row;
+                    lock (dataTable)
+                    {
+                        row = CreateDataRow(dataTable, message);
+                    }
                     rows.Add(row);
                 });
             }, cancellationToken);
@@ -683,12 +686,16 @@ namespace MQTTBridge.Services
                     {
                         foreach (var kvp in message.ParsedData)
                         {
-                            var row = dataTable.NewRow();
-                            row["MessageId"] = message.MessageId;
-                            row["PropertyName"] = kvp.Key;
-                            row["PropertyValue"] = kvp.Value?.ToString() ?? string.Empty;
-                            row["DataType"] = kvp.Value?.GetType().Name ?? "null";
-                            rows.Add(row);
+                            // Built under a lock on the table, as in PopulateDataTableParallelAsync.
+                            lock (dataTable)
+                            {
+                                var row = dataTable.NewRow();
+                                row["MessageId"] = message.MessageId;
+                                row["PropertyName"] = kvp.Key;
+                                row["PropertyValue"] = kvp.Value?.ToString() ?? string.Empty;
+                                row["DataType"] = kvp.Value?.GetType().Name ?? "null";
+                                rows.Add(row);
+                            }
                         }
                     }
                 });

@@ -22,7 +22,7 @@ public class MessageProcessor : IMessageProcessor, IDisposable
     /// </summary>
     private readonly PerformanceMonitoringService? _performanceMonitoring;
     private readonly ConcurrentQueue<ProcessedMessage> _messageBuffer = new();
-    private readonly ConcurrentBag<MessageFilter> _filters = new();
+    private volatile List<MessageFilter> _filters = new();
     private readonly Timer _flushTimer;
     private readonly SemaphoreSlim _flushSemaphore = new(1, 1);
     private readonly DateTime _startTime = DateTime.UtcNow;
@@ -166,10 +166,9 @@ public class MessageProcessor : IMessageProcessor, IDisposable
     {
         // Ensure only one flush operation at a time
         await _flushSemaphore.WaitAsync(cancellationToken);
+        var messages = new List<ProcessedMessage>();
         try
         {
-            var messages = new List<ProcessedMessage>();
-            
             // Drain the buffer up to batch size
             while (messages.Count < _databaseConfig.BatchSize && _messageBuffer.TryDequeue(out var message))
             {
@@ -179,8 +178,6 @@ public class MessageProcessor : IMessageProcessor, IDisposable
 
             if (messages.Count > 0)
             {
-                // Messages are already dequeued and the count decremented before the insert, so if
-                // it throws they are not put back and this batch is lost from the buffer.
                 await _databaseManager.BulkInsertMessagesAsync(messages, cancellationToken);
                 Interlocked.Add(ref _totalFlushedMessages, messages.Count);
                 
@@ -191,6 +188,12 @@ public class MessageProcessor : IMessageProcessor, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error flushing message buffer");
+            // The batch goes back into the buffer, so a later flush writes it.
+            foreach (var message in messages)
+            {
+                _messageBuffer.Enqueue(message);
+                Interlocked.Increment(ref _bufferCount);
+            }
             throw;
         }
         finally
@@ -205,13 +208,9 @@ public class MessageProcessor : IMessageProcessor, IDisposable
     /// <param name="filters">Message filters to apply</param>
     public void ConfigureFilters(IEnumerable<MessageFilter> filters)
     {
-        // Clear and the adds are separate steps, so a message checked in between can see no
-        // filters (accept all) or only part of the new set.
-        _filters.Clear();
-        foreach (var filter in filters)
-        {
-            _filters.Add(filter);
-        }
+        // The new set replaces the old one in a single assignment, so a message is checked
+        // against either the whole old set or the whole new one.
+        _filters = filters.ToList();
         
         _logger.LogInformation("Configured {FilterCount} message filters", _filters.Count);
     }
@@ -228,8 +227,8 @@ public class MessageProcessor : IMessageProcessor, IDisposable
             return true; // No filters means accept all messages
         }
 
-        // The first filter whose pattern matches decides, and ConcurrentBag gives no set
-        // enumeration order, so overlapping patterns can resolve differently between runs.
+        // The first filter whose pattern matches decides, in the order the filters were
+        // configured.
         foreach (var filter in _filters)
         {
             if (MatchesTopicPattern(message.Topic, filter.TopicPattern))
@@ -534,17 +533,17 @@ public class MessageProcessor : IMessageProcessor, IDisposable
         
         try
         {
-            // Flush remaining messages
-            var flushTask = FlushBufferCoreAsync(CancellationToken.None);
-            // The final flush drains only one batch, so anything beyond BatchSize stays buffered
+            // Flush remaining messages, one batch at a time; what a timeout leaves stays buffered
             // and shows up in the "Remaining in buffer" count logged below.
-            if (!flushTask.Wait(TimeSpan.FromSeconds(5)))
+            while (BufferCount > 0)
             {
-                _logger.LogWarning("Timeout waiting for final buffer flush during disposal");
+                var flushTask = FlushBufferCoreAsync(CancellationToken.None);
+                if (!flushTask.Wait(TimeSpan.FromSeconds(5)))
+                {
+                    _logger.LogWarning("Timeout waiting for final buffer flush during disposal");
+                    break;
+                }
             }
-            
-            _flushTimer?.Dispose();
-            _flushSemaphore?.Dispose();
             
             // Log final performance statistics
             _logger.LogInformation("MessageProcessor disposed. Final stats - Processed: {TotalProcessed}, Flushed: {TotalFlushed}, Remaining in buffer: {BufferCount}",
@@ -553,6 +552,11 @@ public class MessageProcessor : IMessageProcessor, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error disposing MessageProcessor");
+        }
+        finally
+        {
+            _flushTimer?.Dispose();
+            _flushSemaphore?.Dispose();
         }
     }
 }

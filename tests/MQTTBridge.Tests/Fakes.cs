@@ -32,16 +32,18 @@ public class FakeMqttClient : IMqttClientService
 }
 
 /// <summary>
-/// Test double of the database: keeps every batch that the processor writes.
+/// Test double of the database: keeps every batch that the processor writes, or fails while Fail is set.
 /// </summary>
 public class FakeDatabaseManager : IDatabaseManager
 {
     public List<List<ProcessedMessage>> Batches { get; } = new();
     public bool IsConnected { get; set; }
+    public bool Fail { get; set; }
     public long MessagesStored => Batches.Sum(b => b.Count);
 
     public Task BulkInsertMessagesAsync(IEnumerable<ProcessedMessage> messages, CancellationToken cancellationToken = default)
     {
+        if (Fail) throw new InvalidOperationException("Database down");
         lock (Batches) Batches.Add(messages.ToList());
         return Task.CompletedTask;
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
@@ -37,6 +38,7 @@ public class AlertRuleTests
     [InlineData("home/+/temp", "home/kitchen/temp", 1)]
     [InlineData("home/+/temp", "home/kitchen/sub/temp", 0)]
     [InlineData("home/#", "home/a/b", 1)]
+    [InlineData("home/#", "homeX/a", 0)]
     [InlineData("*sensor*", "x/Sensor1/y", 1)]
     [InlineData("Home/Kitchen", "home/kitchen", 1)]
     [InlineData("home/kitchen", "home/hall", 0)]
@@ -52,6 +54,15 @@ public class AlertRuleTests
     [InlineData(AlertCondition.LessThanOrEqual, 20, "21", 0)]
     public async Task Conditions(AlertCondition condition, double threshold, string payload, int expected) =>
         Assert.Equal(expected, await FiresAsync(new AlertRule { Name = "r", Condition = condition, Threshold = threshold }, "t", payload));
+
+    [Theory]
+    [InlineData(null, "19.5")]
+    [InlineData("$.temp", """{"temp":"19.5"}""")]
+    public async Task DecimalPointsParseUnderACommaDecimalCulture(string? path, string payload)
+    {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        Assert.Equal(1, await FiresAsync(new AlertRule { Name = "r", JsonPath = path, Condition = AlertCondition.LessThan, Threshold = 20 }, "t", payload));
+    }
 
     [Theory]
     [InlineData("$.data.Temp", """{"data":{"temp":31}}""", 1)]
@@ -117,18 +128,34 @@ public class MessageProcessingTests : IDisposable
             new MessageFilter { TopicPattern = "logs/#", Action = FilterAction.Exclude },
             new MessageFilter { TopicPattern = "big/+", Condition = "size>5" },
             new MessageFilter { TopicPattern = "small/+", Condition = "size<5" },
-            new MessageFilter { TopicPattern = "text/+", Condition = "contains:error" }
+            new MessageFilter { TopicPattern = "text/+", Condition = "contains:error" },
+            new MessageFilter { TopicPattern = "mix/#", Action = FilterAction.Exclude },
+            new MessageFilter { TopicPattern = "mix/+" }
         });
         foreach (var (topic, payload) in new[]
         {
             ("logs/a/b", "x"), ("big/a", "12345"), ("big/b", "123456"), ("small/a", "12345"), ("small/b", "1234"),
-            ("text/a", "all fine"), ("text/b", "An ERROR here"), ("other/a", "kept")
+            ("text/a", "all fine"), ("text/b", "An ERROR here"), ("other/a", "kept"), ("mix/a", "x")
         })
             await ProcessAsync(topic, payload);
         await _processor.FlushBufferAsync();
 
         var stored = _database.Batches.SelectMany(b => b).Select(m => m.Topic).OrderBy(t => t);
         Assert.Equal(new[] { "big/b", "other/a", "small/b", "text/b" }, stored);
+    }
+
+    [Fact]
+    public async Task FailedFlushKeepsTheBatchForTheNextFlush()
+    {
+        _database.Fail = true;
+        await ProcessAsync("a", "1");
+        await ProcessAsync("b", "2");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ProcessAsync("c", "3"));
+        Assert.Equal(3, _processor.BufferCount);
+
+        _database.Fail = false;
+        await _processor.FlushBufferAsync();
+        Assert.Equal(new[] { "a", "b", "c" }, _database.Batches.Single().Select(m => m.Topic));
     }
 
     [Fact]
@@ -197,6 +224,11 @@ public class ConnectionHealthTests
         Assert.NotNull(mqttEvents[1].UptimeSeconds);
         Assert.Equal("Database", health.GetEvents(limit: 1).Single().Source);
         Assert.Empty(health.GetEvents(source: "unknown"));
+
+        // Time spent down since the last disconnect counts against the uptime.
+        mqtt.SetConnected(false);
+        Thread.Sleep(600);
+        Assert.InRange(health.GetSummary().MqttUptimePercent, 0, 40);
     }
 }
 

@@ -132,6 +132,38 @@ public class RunTests
         broker.Kill();
     }
 
+    [Fact]
+    [Trait("Needs", "SQL Server stand-in")]
+    public async Task ParallelBulkInsertStoresEveryRowOfALargeBatch()
+    {
+        using var database = new StandInDatabase();
+        var options = Options.Create(new DatabaseConfiguration { ConnectionString = database.ConnectionString, MaxDegreeOfParallelism = 2 });
+        var manager = new DatabaseManager(options, NullLogger<DatabaseManager>.Instance, new LoggingService(NullLogger<LoggingService>.Instance), new RetryService(NullLogger<RetryService>.Instance));
+        await manager.InitializeSchemaAsync();
+        await manager.BulkInsertMessagesAsync(Enumerable.Range(0, 3000).Select(i => new Models.ProcessedMessage { MessageId = Guid.NewGuid(), Topic = "bulk", ParsedData = new() { ["v"] = (long)i } }));
+
+        Assert.Equal(3000, await database.ScalarAsync("SELECT COUNT(DISTINCT [MessageId]) FROM [dbo].[MqttMessages]"));
+        Assert.Equal(3000, await database.ScalarAsync("SELECT COUNT(DISTINCT [PropertyValue]) FROM [dbo].[MqttMessageData]"));
+    }
+
+    [Fact]
+    [Trait("Needs", "mosquitto")]
+    public async Task FailedSubscriptionLeavesMqttDisconnectedSoTheNextConnectSubscribesAgain()
+    {
+        using var mqtt = new MqttClientService(NullLogger<MqttClientService>.Instance);
+        var database = new FakeDatabaseManager();
+        using var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, database, new LoggingService(NullLogger<LoggingService>.Instance), Options.Create(new DatabaseConfiguration()));
+        var connections = new ConnectionStateManager(NullLogger<ConnectionStateManager>.Instance, new LoggingService(NullLogger<LoggingService>.Instance),
+            new RetryService(NullLogger<RetryService>.Instance), mqtt, new RabbitMqClientService(NullLogger<RabbitMqClientService>.Instance), database, processor);
+        var options = new MqttConnectionOptions { ClientId = $"state-{Guid.NewGuid():N}" };
+        var topics = new List<TopicSubscription> { new() { Topic = "bad/#/topic" } };
+
+        Assert.False(await connections.ConnectMqttAsync(options, topics));
+        connections.GetStatus();
+        Assert.False(mqtt.IsConnected);
+        Assert.False(await connections.ConnectMqttAsync(options, topics));
+    }
+
     private static Process StartMosquitto(int port) =>
         Process.Start(new ProcessStartInfo("mosquitto", $"-p {port}") { RedirectStandardError = true, RedirectStandardOutput = true })!;
 }
