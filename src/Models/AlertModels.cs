@@ -1,5 +1,3 @@
-using MQTTBridge.Services;
-
 namespace MQTTBridge.Models;
 
 public enum AlertAction
