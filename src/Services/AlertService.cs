@@ -231,11 +231,9 @@ namespace MQTTBridge.Services
             if (filter.Contains('*')) return topic.Contains(filter.Replace("*", ""), StringComparison.OrdinalIgnoreCase);
             if (filter.EndsWith("/#"))
             {
-                string prefix;
-                var filterValue = filter;
                 // The prefix keeps no trailing slash: "home/#" gives "home", which matches "home"
                 // itself and any topic below it, such as "home/a", but not "homeX/a".
-                prefix = filterValue.Substring(0, filterValue.Length - 2);
+                var prefix = filter.Substring(0, filter.Length - 2);
                 return topic.Equals(prefix, StringComparison.OrdinalIgnoreCase) || topic.StartsWith(prefix + "/", StringComparison.OrdinalIgnoreCase);
             }
             if (filter.Contains('+'))

@@ -225,7 +225,7 @@ public class ConnectionHealthService : IDisposable
         var mqttEvents = events.Where(e => e.Source == "MQTT").ToArray();
         var rmqEvents = events.Where(e => e.Source == "RabbitMQ").ToArray();
 
-        var summary = new ConnectionHealthSummary
+        return new ConnectionHealthSummary
         {
             TotalEvents = events.Length,
             MqttReconnects = _mqttReconnectCount,
@@ -239,8 +239,6 @@ public class ConnectionHealthService : IDisposable
             RmqLastDisconnected = _lastRmqDisconnected == default ? null : _lastRmqDisconnected,
             RmqUptimePercent = CalculateUptimePercent(rmqEvents)
         };
-
-        return summary;
     }
 
     /// <summary>
