@@ -20,21 +20,21 @@ public interface IMessageQueryService
     /// <summary>
     /// Get message statistics for the last X hours
     /// </summary>
-    /// <param name="topHours">Number of hours to look back</param>
+    /// <param name="hours">Number of hours to look back</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>Message statistics</returns>
     Task<MessageStatistics> GetMessageStatisticsAsync(
-        int topHours = 24,
+        int hours = 24,
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get topic hierarchy statistics
     /// </summary>
-    /// <param name="topHours">Number of hours to look back</param>
+    /// <param name="hours">Number of hours to look back</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>Topic hierarchy statistics</returns>
     Task<IEnumerable<TopicHierarchyStats>> GetTopicHierarchyStatsAsync(
-        int topHours = 24,
+        int hours = 24,
         CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -60,10 +60,10 @@ public interface IMessageQueryService
     /// <summary>
     /// Get list of numeric topics that have stored message data
     /// </summary>
-    /// <param name="topHours">Number of hours to look back</param>
+    /// <param name="hours">Number of hours to look back</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>List of numeric topics</returns>
     Task<IEnumerable<string>> GetNumericTopicsAsync(
-        int topHours = 24,
+        int hours = 24,
         CancellationToken cancellationToken = default);
 }

@@ -51,9 +51,9 @@ public class MessageQueryService : IMessageQueryService
             parameters, ReadMessage, cancellationToken);
     }
 
-    public async Task<MessageStatistics> GetMessageStatisticsAsync(int topHours = 24, CancellationToken cancellationToken = default)
+    public async Task<MessageStatistics> GetMessageStatisticsAsync(int hours = 24, CancellationToken cancellationToken = default)
     {
-        var since = new Dictionary<string, object> { ["@Since"] = DateTime.UtcNow.AddHours(-topHours) };
+        var since = new Dictionary<string, object> { ["@Since"] = DateTime.UtcNow.AddHours(-hours) };
         var counts = await QueryAsync(
             $"SELECT [Topic], COUNT(*) AS [MessageCount] FROM {_messagesTable} WHERE [ReceivedTimestamp] >= @Since GROUP BY [Topic] ORDER BY COUNT(*) DESC",
             since, r => (Topic: r.GetString(0), Count: Convert.ToInt64(r.GetValue(1))), cancellationToken);
@@ -73,11 +73,11 @@ public class MessageQueryService : IMessageQueryService
         };
     }
 
-    public async Task<IEnumerable<TopicHierarchyStats>> GetTopicHierarchyStatsAsync(int topHours = 24, CancellationToken cancellationToken = default)
+    public async Task<IEnumerable<TopicHierarchyStats>> GetTopicHierarchyStatsAsync(int hours = 24, CancellationToken cancellationToken = default)
     {
         var counts = await QueryAsync(
             $"SELECT [Topic], COUNT(*) AS [MessageCount] FROM {_messagesTable} WHERE [ReceivedTimestamp] >= @Since GROUP BY [Topic]",
-            new Dictionary<string, object> { ["@Since"] = DateTime.UtcNow.AddHours(-topHours) },
+            new Dictionary<string, object> { ["@Since"] = DateTime.UtcNow.AddHours(-hours) },
             r => (Topic: r.GetString(0), Count: Convert.ToInt64(r.GetValue(1))), cancellationToken);
         var levels = new Dictionary<string, TopicHierarchyStats>();
         foreach (var (topic, count) in counts)
@@ -140,14 +140,14 @@ public class MessageQueryService : IMessageQueryService
         };
     }
 
-    public async Task<IEnumerable<string>> GetNumericTopicsAsync(int topHours = 24, CancellationToken cancellationToken = default)
+    public async Task<IEnumerable<string>> GetNumericTopicsAsync(int hours = 24, CancellationToken cancellationToken = default)
     {
         return await QueryAsync(
             $"SELECT DISTINCT m.[Topic] FROM {_messagesTable} m JOIN {_dataTable} d ON d.[MessageId] = m.[MessageId] " +
             "WHERE d.[DataType] IN (@Int64, @Double) AND m.[ReceivedTimestamp] >= @Since ORDER BY m.[Topic]",
             new Dictionary<string, object>
             {
-                ["@Int64"] = nameof(Int64), ["@Double"] = nameof(Double), ["@Since"] = DateTime.UtcNow.AddHours(-topHours)
+                ["@Int64"] = nameof(Int64), ["@Double"] = nameof(Double), ["@Since"] = DateTime.UtcNow.AddHours(-hours)
             },
             r => r.GetString(0), cancellationToken);
     }
